@@ -1,0 +1,13 @@
+/*
+ * Contract for a command that runs on name-value input and reports through a Report.
+ */
+using System.Collections.Specialized;
+using System.Windows.Forms;
+
+namespace WindowsInstaller
+{
+    public interface Command
+    {
+        void Execute(NameValueCollection data, Report report);
+    }
+}
