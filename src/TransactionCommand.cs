@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Windows.Forms;
-namespace WindowsInstaller {
+namespace WindowsInstaller.Commands {
     public class TransactionCommand : Command {
         public void Add(Command command) {
             if(command == null) {
@@ -57,16 +57,16 @@ namespace WindowsInstaller {
         List<Command> m_rollBackCommands = new List<Command>();
         List<Command> m_commitCommands = new List<Command>();
     }
-    internal class UninstallMsiCommand : Command {
-        public UninstallMsiCommand(ValueSource<bool> canceledState, ValueConsumer<string> logFileConsumer, ProgressCallback progressCallback) {
+    /// <summary>
+    /// Shared by the commands that drive the Windows Installer engine: the engine's messages go
+    /// through the handler map, and a set canceled state stops the engine.
+    /// </summary>
+    internal abstract class MsiCommand : Command {
+        protected MsiCommand(ValueSource<bool> canceledState, ProgressCallback progressCallback) {
             m_progressCallback = progressCallback;
             m_canceledState = canceledState;
-            m_logFileConsumer = logFileConsumer;
             m_newHandler = new MsiInstallUIHandler(OnHandle);
 
-            if(m_logFileConsumer == null) {
-                throw new ArgumentNullException("logFileConsumer");
-            }
             if(m_progressCallback == null) {
                 throw new ArgumentNullException("progressCallback");
             }
@@ -77,18 +77,22 @@ namespace WindowsInstaller {
         public void Execute(NameValueCollection data, Report report) {
             m_report = report;
             if(m_report == null) return;
+            m_progressCallback.SetReport(m_report);
             if(m_canceledState.GetValue()) {
                 m_report.Cancelled();
                 return;
             }
+            Run(data, m_report);
+        }
+        protected abstract void Run(NameValueCollection data, Report report);
+        protected static string GetUpgradeCode(NameValueCollection data) {
             string productId = data.Get("productId");
             if(productId == null || productId.Length == 0) {
                 throw new Exception("Internal error.");
             }
-            Prepare();
-            UninstallMsi(productId, m_report);
+            return productId;
         }
-        private void Prepare() {
+        protected virtual void Prepare() {
             m_handlersMap.Clear();
             int ignore = 1;
             int stop = 0;
@@ -135,14 +139,7 @@ namespace WindowsInstaller {
             }
             return 0;
         }
-        private void ExecuteUninstall(string productId) {
-            MsiError error = MsiInterop.MsiConfigureProductEx(productId, MsiInstallLevel.Default, MsiInstallState.Absent, "REBOOT=ReallySuppress");
-            if(error != MsiError.Success) {
-                throw new ApplicationException(string.Format("Failed to uninstall -- {0}", error));
-            }
-        }
-
-        private string GetProductId(string upgradeCode) {
+        internal static string GetProductId(string upgradeCode) {
             string productId = new string(' ', 39); // GUID size + \0
             MsiError error = MsiInterop.MsiEnumRelatedProducts(upgradeCode, 0, 0, productId);
             if(error == MsiError.NoMoreItems) {
@@ -153,6 +150,33 @@ namespace WindowsInstaller {
             }
             return productId.Trim();
         }
+        protected Report m_report;
+        protected ProgressCallback m_progressCallback;
+        protected ValueSource<bool> m_canceledState;
+        protected MsiInstallUIHandler m_newHandler;
+        protected Dictionary<MsiInstallMessage, MessageHandler> m_handlersMap = new Dictionary<MsiInstallMessage, MessageHandler>();
+    }
+    internal class UninstallMsiCommand : MsiCommand {
+        public UninstallMsiCommand(ValueSource<bool> canceledState, ValueConsumer<string> logFileConsumer, ProgressCallback progressCallback)
+            : base(canceledState, progressCallback) {
+            m_logFileConsumer = logFileConsumer;
+
+            if(m_logFileConsumer == null) {
+                throw new ArgumentNullException("logFileConsumer");
+            }
+        }
+        protected override void Run(NameValueCollection data, Report report) {
+            string productId = GetUpgradeCode(data);
+            Prepare();
+            UninstallMsi(productId, report);
+        }
+        private void ExecuteUninstall(string productId) {
+            MsiError error = MsiInterop.MsiConfigureProductEx(productId, MsiInstallLevel.Default, MsiInstallState.Absent, "REBOOT=ReallySuppress");
+            if(error != MsiError.Success) {
+                throw new ApplicationException(string.Format("Failed to uninstall -- {0}", error));
+            }
+        }
+
         private void UninstallMsi(string upgradeCode, Report report) {
             IntPtr ignore = IntPtr.Zero;
             MsiInstallUILevel uiLevel = MsiInterop.MsiSetInternalUI(MsiInstallUILevel.None | MsiInstallUILevel.SourceResOnly, ref ignore);
@@ -182,11 +206,6 @@ namespace WindowsInstaller {
                 MsiInterop.MsiSetInternalUI(uiLevel, ref ignore);
             }
         }
-        Report m_report;
-        private ProgressCallback m_progressCallback;
-        private ValueSource<bool> m_canceledState;
         private ValueConsumer<string> m_logFileConsumer;
-        private MsiInstallUIHandler m_newHandler;
-        private Dictionary<MsiInstallMessage, MessageHandler> m_handlersMap = new Dictionary<MsiInstallMessage, MessageHandler>();
     }
 }
