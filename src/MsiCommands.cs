@@ -242,7 +242,8 @@ namespace WindowsInstaller {
                             string name = reader.GetAttribute("name");
                             string value = reader.ReadInnerXml().Trim();
                             result += name + "=" + value + " ";
-                        } while (reader.ReadToNextSibling("parameter"));
+                        } while ((reader.NodeType == XmlNodeType.Element && reader.Name == "parameter") ||
+                            reader.ReadToNextSibling("parameter")); // ReadInnerXml may have moved onto the next one
                     }
                 }
                 return result;
