@@ -9,7 +9,6 @@ namespace WindowsInstaller
     internal enum MsiError : uint {
         Success             = 0,
         NoMoreItems         = 259,
-        InstallUserExit     = 1602,
     }
 
     internal enum MsiInstallState : int {

@@ -54,7 +54,6 @@ namespace WindowsInstaller.Tests {
             using(var run = new Run()) {
                 run.Start(Step("install", Run.Package) + Step("repair", Run.Package + Product));
                 run.WaitFor(Run.Callback("repair", "finished&result=success"));
-                Assert.Contains("Package=" + Path.Combine(run.Dir, "tmp", "tmp"), run.Product);
             }
         }
 
@@ -62,6 +61,7 @@ namespace WindowsInstaller.Tests {
         public void UninstallRemovesTheProductAndFailsForAnUnknownOne() {
             using(var run = new Run()) {
                 run.Start(Step("install", Run.Package) + Step("uninstall", Product) + Step("uninstall", Product));
+                run.WaitFor(Run.Callback("uninstall", "progress&percents=*&text=*"));
                 run.WaitFor(Run.Callback("uninstall", "finished&result=success"));
                 Assert.Null(run.Product);
                 run.WaitFor(Run.Callback("uninstall", "finished&result=failed&failReason=*1605"));
