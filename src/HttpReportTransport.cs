@@ -3,8 +3,9 @@ using System.Net;
 namespace WindowsInstaller {
     public class HttpReportTransport: ReportTransport {
         public void SendReport(string reportData) {
-            m_client.DownloadString(reportData);
+            using(WebClient client = new WebClient()) {
+                client.DownloadString(reportData);
+            }
         }
-        private WebClient m_client = new WebClient();
     }
 }

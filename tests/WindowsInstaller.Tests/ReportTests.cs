@@ -1,6 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace WindowsInstaller.Tests {
@@ -53,6 +58,38 @@ namespace WindowsInstaller.Tests {
                 new ReportParameter("callbackUrl", new RecordingTransport()) });
             Assert.Throws<ArgumentException>(() =>
                 factory.Create(new NameValueCollection { { "callbackUrl", "" } }, "install"));
+        }
+
+        [Fact]
+        public async Task HttpTransportSendsBothReportsOfTwoCommandsThatReportAtOnce() {
+            var socket = new TcpListener(IPAddress.Loopback, 0);
+            socket.Start();
+            string address = "http://127.0.0.1:" + ((IPEndPoint)socket.LocalEndpoint).Port + "/";
+            socket.Stop();
+            var received = new List<string>();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(address);
+            listener.Start();
+            new Thread(() => {
+                try {
+                    while(true) {
+                        HttpListenerContext context = listener.GetContext();
+                        lock(received) { received.Add(context.Request.Url.PathAndQuery); }
+                        Task.Delay(500).ContinueWith(_ => context.Response.Close());
+                    }
+                } catch(Exception) {
+                }
+            }) { IsBackground = true }.Start();
+
+            var transport = new HttpReportTransport();
+            try {
+                await Task.WhenAll(Task.Run(() => transport.SendReport(address + "install")),
+                    Task.Run(() => transport.SendReport(address + "cancel")));
+            } finally {
+                listener.Close();
+            }
+
+            Assert.Equal(new[] { "/cancel", "/install" }, received.OrderBy(path => path));
         }
     }
 }
