@@ -818,15 +818,16 @@ namespace WindowsInstaller
                 string fileToCall = reader.ReadInnerXml().Trim();
 
                 m_webNavigator = new WebWidgetNavigator(webWidget, m_tempFilesDirectory + "\\" + fileToCall);
+                var splashNavigator = new WebWidgetNavigator(SplashBrowser, m_tempFilesDirectory + "\\" + fileToCall);
 
                 string debugSplash = m_splashDebug.GetValue();
                 if (debugSplash == null || debugSplash.Length == 0)
                 {
-                    SplashBrowser.Navigate(m_tempFilesDirectory + "\\" + fileToCall);
+                    splashNavigator.NavigateTo(m_tempFilesDirectory + "\\" + fileToCall);
                 }
                 else
                 {
-                    SplashBrowser.Navigate(debugSplash);
+                    splashNavigator.NavigateTo(debugSplash);
                 }
 
                 m_webNavigator.NavigateTo(m_initialUrl);

@@ -4,6 +4,8 @@
 // file), one at a time on a worker thread, then raises LoadStarted,
 // LoadCommited and LoadFinished with the final address on the UI thread.
 // A failed fetch still finishes, like a browser showing its error page.
+// Like the engine it stands for, it lives in its window's thread: Go from
+// another thread throws.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,6 +29,9 @@ public class WebBrowser : IWebBrowser, INavigation {
     }
 
     public void Go(string url) {
+        Control c = Control.FromHandle(m_handle);
+        if (c != null && c.InvokeRequired)
+            throw new InvalidOperationException("The browser engine was called from another thread.");
         lock (m_queue) {
             m_queue.Enqueue(url);
             Monitor.Pulse(m_queue);
