@@ -120,7 +120,7 @@ namespace WindowsInstaller.Commands {
                     if(m_report != null) {
                         m_report.Cancelled();
                     }
-                    return 1602;
+                    return (int)DialogResult.Cancel; // IDCANCEL: the engine stops with 1602
                 }
                 MsiInstallMessage messageKind = (MsiInstallMessage)(messageType & 0xFF000000u);
                 MessageHandler handler = null;

@@ -8,7 +8,7 @@
  *    one file per ProductCode, lines ProductCode=, UpgradeCode=, Package=, CommandLine=;
  *  - install/uninstall/reinstall send engine-like messages (UTF-8) to the external UI handler
  *    when 1 << (type >> 24) is in its filter, pausing between progress steps, and append them to
- *    the log named by MsiEnableLogW. A handler answer of IDCANCEL (2) or 1602 ends with 1602.
+ *    the log named by MsiEnableLogW. A handler answer of IDCANCEL (2) ends with 1602.
  */
 #define _GNU_SOURCE
 #include <ctype.h>
@@ -160,7 +160,7 @@ static int msg(int kind, const char *fmt, ...)  /* log and send one message; 1 i
     if (logf) fprintf(logf, "MSI (s) %s [%s]: %s\n", now(), names[kind], b);
     if (handler && (filter & 1u << kind)) r = handler(hctx, (uint32_t)kind << 24, b);
     if (logf && r != 0 && r != 1) fprintf(logf, "MSI (s) %s: handler answered %d\n", now(), r);
-    return r == 2 || r == USER_EXIT;
+    return r == 2;
 }
 
 static void begin(const char *op, const char *what, const char *cmd)

@@ -93,6 +93,7 @@ namespace WindowsInstaller.Tests {
                 run.Start(Step("install", Run.Package) + "--step-on started " + Run.Page("cancel"));
                 run.WaitFor(Run.Callback("cancel", "finished&result=success"));
                 run.WaitFor(Run.Callback("install", "cancelled"));
+                run.WaitFor(Run.Callback("install", "finished"));
                 Assert.True(run.Exited(0) == false && run.Product == null);
             }
         }
