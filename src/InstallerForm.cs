@@ -851,7 +851,7 @@ namespace WindowsInstaller
 
             m_redirectUrlConsumer.SetValue(newUrl);
 
-            var values = HttpUtility.ParseQueryString(newUrl);
+            var values = HttpUtility.ParseQueryString(newUrl.Substring(newUrl.IndexOf('?') + 1));
 
             string errorButton = values.Get("ErrorButton");
             if (errorButton != null)

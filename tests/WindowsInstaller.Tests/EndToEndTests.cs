@@ -101,7 +101,7 @@ namespace WindowsInstaller.Tests {
         [Fact]
         public void FinishReportsAndEndsTheProgram() {
             using(var run = new Run()) {
-                run.Start(Step("finish"));
+                run.Start("--step " + Run.Service + "/page?command=finish&callbackUrl=" + Run.Service + "/callback&reportUrl=" + Run.Service + "/report");
                 Assert.True(run.Exited(60));
                 run.WaitFor("/report?pid=*&agentId=*&action=finish&event=finished&result=success", 0);
             }
