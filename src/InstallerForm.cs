@@ -871,6 +871,12 @@ namespace WindowsInstaller
                 return;
             }
 
+            if(new Uri(newUrl).Host != new Uri(m_initialUrl).Host)
+            {
+                // only the service's own pages send commands
+                return;
+            }
+
             Command cmd;
             if(m_commandsRegistry.TryGetValue(
                 command.ToLower(),

@@ -186,11 +186,13 @@ namespace WindowsInstaller.Tests {
             }
         }
 
-        [Fact]
-        public void UnknownCommandIsIgnored() {
+        [Theory]
+        [InlineData(Run.Service + "/page?x=1&command=dance&callbackUrl=" + Run.Service + "/callback")]
+        [InlineData("http://elsewhere.example/page?x=1&command=getbrowsers&callbackUrl=" + Run.Service + "/callback")]
+        public void UnknownCommandOrOneFromAnotherHostsPageIsIgnored(string page) {
             using(var run = new Run()) {
-                run.Start(Step("dance"));
-                run.WaitFor("command=dance");
+                run.Start("--step " + page);
+                run.WaitFor(page);
                 Thread.Sleep(2000);
                 Assert.DoesNotContain("/callback?", run.Requests);
                 Assert.False(run.Exited(0));
