@@ -70,7 +70,7 @@ namespace WindowsInstaller
                 }
 
                 var value = 
-                    argument.Substring(position + m_argumentPrefix.Length +1);
+                    argument.Substring(Math.Min(argument.Length, position + m_argumentPrefix.Length +1));
 
                 m_model.SetValue(value);
 

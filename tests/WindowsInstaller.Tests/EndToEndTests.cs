@@ -17,7 +17,7 @@ namespace WindowsInstaller.Tests {
         [Fact]
         public void StartShowsTheSplashAndLoadsTheInitialPageWithoutRunningIt() {
             using(var run = new Run()) {
-                run.Start("", "-mode=dev");
+                run.Start("", "-mode=dev", "-debug");
                 run.WaitFor("http://dev.service.installer.example/install.php?agentId=6f1c0c52-8a3e-4d2b-9c71-3b5e2a7d9f10&version=1.0.0.0&");
                 Run.Until(() => Run.ShownWindows().Count == 1, 30, "the window");
                 Assert.True(File.Exists(Directory.GetDirectories(Path.Combine(run.Dir, "tmp")).Single() + "/splash.html"));
