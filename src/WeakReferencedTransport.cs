@@ -17,7 +17,9 @@ namespace WindowsInstaller {
         }
         public void SendReport(string reportData) {
             ReportTransport transport = m_weakRefTransport.Target as ReportTransport;
-            transport.SendReport(reportData);
+            if(transport != null) {
+                transport.SendReport(reportData);
+            }
         }
 
         private WeakReference m_weakRefTransport;

@@ -61,6 +61,14 @@ namespace WindowsInstaller.Tests {
         }
 
         [Fact]
+        public void ReportToATransportThatIsGoneIsDropped() {
+            var target = new WeakReference(new RecordingTransport());
+            var transport = new WeakReferencedTransport(target);
+            target.Target = null;
+            transport.SendReport("http://h/cb?event=started");
+        }
+
+        [Fact]
         public async Task HttpTransportSendsBothReportsOfTwoCommandsThatReportAtOnce() {
             var socket = new TcpListener(IPAddress.Loopback, 0);
             socket.Start();
