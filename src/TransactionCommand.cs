@@ -181,6 +181,7 @@ namespace WindowsInstaller.Commands {
             IntPtr ignore = IntPtr.Zero;
             MsiInstallUILevel uiLevel = MsiInterop.MsiSetInternalUI(MsiInstallUILevel.None | MsiInstallUILevel.SourceResOnly, ref ignore);
             MsiInstallUIHandler oldHandler = null;
+            bool handlerSet = false;
             try {
                 Prepare();
                 string logFile = System.IO.Path.GetTempFileName();
@@ -194,13 +195,14 @@ namespace WindowsInstaller.Commands {
                 string productId = GetProductId(upgradeCode);
                 report.Started();
                 oldHandler = MsiInterop.MsiSetExternalUI(m_newHandler, MsiInstallLogMode.ExternalUI, IntPtr.Zero);
+                handlerSet = true;
                 ExecuteUninstall(productId);
                 report.Completed();
             } catch(Exception ex) {
                 report.Failed(ex.ToString());
             } finally {
                 m_handlersMap.Clear();
-                if(oldHandler != null) {
+                if(handlerSet) {
                     MsiInterop.MsiSetExternalUI(oldHandler, MsiInstallLogMode.None, IntPtr.Zero);
                 }
                 MsiInterop.MsiSetInternalUI(uiLevel, ref ignore);

@@ -21,6 +21,7 @@ namespace WindowsInstaller.Commands {
             IntPtr ignore = IntPtr.Zero;
             MsiInstallUILevel uiLevel = MsiInterop.MsiSetInternalUI(MsiInstallUILevel.None | MsiInstallUILevel.SourceResOnly, ref ignore);
             MsiInstallUIHandler oldHandler = null;
+            bool handlerSet = false;
             try {
                 Prepare();
                 MsiError logResult = MsiInterop.MsiEnableLog(MsiInstallLogMode.Verbose, m_parameters.GetLogFullPath(), MsiLogAttribute.Append);
@@ -29,6 +30,7 @@ namespace WindowsInstaller.Commands {
                 }
                 report.Started();
                 oldHandler = MsiInterop.MsiSetExternalUI(m_newHandler, messageFilter, IntPtr.Zero);
+                handlerSet = true;
                 MsiError error = engineCall();
                 if(error != MsiError.Success) {
                     throw new ApplicationException(string.Format("Failed to {0} -- {1}", action, error));
@@ -38,7 +40,7 @@ namespace WindowsInstaller.Commands {
                 report.Failed(ex.ToString());
             } finally {
                 m_handlersMap.Clear();
-                if(oldHandler != null) {
+                if(handlerSet) {
                     MsiInterop.MsiSetExternalUI(oldHandler, MsiInstallLogMode.None, IntPtr.Zero);
                 }
                 MsiInterop.MsiSetInternalUI(uiLevel, ref ignore);
