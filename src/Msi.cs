@@ -62,9 +62,9 @@ namespace WindowsInstaller
     }
 
     /// <summary>
-    /// Bits from 0x1000 up mean different things for different control kinds: 0x00010000 is
-    /// Transparent, RemovableVolume, Sorted or ImageHandle, and 0x00001000 is both MultiLine and
-    /// Progress95. Decode a value only against the names that apply to the control in hand, and
+    /// Bits from 0x10000 up mean different things for different control kinds: 0x00010000 is
+    /// Transparent, MultiLine, Progress95, RemovableVolume, Sorted or ImageHandle. Decode a
+    /// value only against the names that apply to the control in hand, and
     /// expect ToString to print any one of the matching names.
     /// </summary>
     [Flags]
@@ -83,9 +83,9 @@ namespace WindowsInstaller
         NoWrap              = 0x00040000,
         FormatSize          = 0x00080000,
         UsersLanguage       = 0x00100000,
-        MultiLine           = 0x00001000,
+        MultiLine           = 0x00010000,
         PasswordInput       = 0x00200000,
-        Progress95          = 0x00001000,
+        Progress95          = 0x00010000,
         RemovableVolume     = 0x00010000,
         FixedVolume         = 0x00020000,
         RemoteVolume        = 0x00040000,
