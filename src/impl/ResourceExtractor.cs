@@ -10,6 +10,7 @@ namespace WindowsInstaller.impl {
                 if(s == null) {
                     throw new Exception("Invalid resource");
                 }
+                using(s)
                 using(FileStream fout = new FileStream(filename, FileMode.Create)) {
                     byte[] b = new byte[s.Length];
                     s.Read(b, 0, b.Length);
