@@ -114,27 +114,27 @@ namespace WindowsInstaller
         }
 
         private string GenerateAgentId() {
-            var key1 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
-                "Software\\Microsoft\\Cryptography");
-
-            var key2 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
-                "Software\\Wow6432\\Microsoft\\Cryptography");
-
-            if(key1 != null)
+            using (var key1 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+                "Software\\Microsoft\\Cryptography"))
+            using (var key2 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+                "Software\\Wow6432Node\\Microsoft\\Cryptography"))
             {
-                string value = (string)key1.GetValue("MachineGuid");
-                if (value != null && value.Length > 0)
+                if(key1 != null)
                 {
-                    return value;
+                    string value = (string)key1.GetValue("MachineGuid");
+                    if (value != null && value.Length > 0)
+                    {
+                        return value;
+                    }
                 }
-            }
 
-            if(key2 == null)
-            {
-                return "";
-            }
+                if(key2 == null)
+                {
+                    return "";
+                }
 
-            return (string)key2.GetValue("MachineGuid");
+                return (string)key2.GetValue("MachineGuid");
+            }
         }
 
         private string GetVersion()
