@@ -834,7 +834,7 @@ namespace WindowsInstaller
             }
         }
 
-        private void Form1_Load(object sender, EventArgs e)
+        private void InstallerForm_Load(object sender, EventArgs e)
         {
             var initThread = new Thread(new ThreadStart(InitThread));
             initThread.Start();
@@ -888,7 +888,7 @@ namespace WindowsInstaller
             }
         }
 
-        private void webBrowser1_Navigated(object sender, WebBrowserNavigatedEventArgs e)
+        private void webWidget_Navigated(object sender, WebBrowserNavigatedEventArgs e)
         {
             if(webWidget.Visible == false)
             {
@@ -898,7 +898,7 @@ namespace WindowsInstaller
                 e.Url.ToString());
         }
 
-        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        private void InstallerForm_FormClosing(object sender, FormClosingEventArgs e)
         {
             if (m_actionState.IsRunning())
             {
@@ -991,7 +991,7 @@ namespace WindowsInstaller
             m_webNavigator.NavigateTo(reportData);
         }
 
-        private void button1_Click(object sender, EventArgs e)
+        private void FatalErrorExitButton_Click(object sender, EventArgs e)
         {
             ActionFinished();
             Application.Exit();
@@ -1099,7 +1099,7 @@ namespace WindowsInstaller
             this.webWidget.TabIndex = 4;
             this.webWidget.Visible = false;
             this.webWidget.DocumentCompleted += new WebBrowserDocumentCompletedEventHandler(this.webWidget_DocumentCompleted);
-            this.webWidget.Navigated += new WebBrowserNavigatedEventHandler(this.webBrowser1_Navigated);
+            this.webWidget.Navigated += new WebBrowserNavigatedEventHandler(this.webWidget_Navigated);
             // 
             // FatalErrorImage
             // 
@@ -1139,7 +1139,7 @@ namespace WindowsInstaller
             this.FatalErrorExitButton.TabIndex = 8;
             this.FatalErrorExitButton.UseVisualStyleBackColor = false;
             this.FatalErrorExitButton.Visible = false;
-            this.FatalErrorExitButton.Click += new EventHandler(this.button1_Click);
+            this.FatalErrorExitButton.Click += new EventHandler(this.FatalErrorExitButton_Click);
             // 
             // FatalErrorText
             // 
@@ -1182,9 +1182,9 @@ namespace WindowsInstaller
             this.MinimizeBox = false;
             this.Name = "InstallerForm";
             this.StartPosition = FormStartPosition.CenterScreen;
-            this.FormClosing += new FormClosingEventHandler(this.Form1_FormClosing);
+            this.FormClosing += new FormClosingEventHandler(this.InstallerForm_FormClosing);
             this.FormClosed += new FormClosedEventHandler(this.InstallerForm_FormClosed);
-            this.Load += new EventHandler(this.Form1_Load);
+            this.Load += new EventHandler(this.InstallerForm_Load);
             ((ISupportInitialize)(this.FatalErrorImage)).EndInit();
             this.ResumeLayout(false);
             this.PerformLayout();
