@@ -533,9 +533,9 @@ namespace WindowsInstaller
         private BaseCommandHandler CreateRunFirefoxHandler()
         {
             var complexCommand = new ComplexCommand();
-            var rebootCommand = new Commands.RunFirefoxCommand();
+            var runFirefoxCommand = new Commands.RunFirefoxCommand();
             var cancelCommand = new Commands.CancelCommand(m_actionCanceled);
-            complexCommand.Add(rebootCommand);
+            complexCommand.Add(runFirefoxCommand);
             complexCommand.Add(cancelCommand);
 
             var reportFactory = new NoCallbackReportFactory();
@@ -625,12 +625,12 @@ namespace WindowsInstaller
         {
             var complexCommand = new ComplexCommand();
 
-            var actionCloseCommand = new Commands.ActionNotifyCommand(
+            var actionHideCommand = new Commands.ActionNotifyCommand(
                 new WeakReference(this),
                 ActionType.ACTION_TYPE_HIDE
                 );
 
-            complexCommand.Add(actionCloseCommand);
+            complexCommand.Add(actionHideCommand);
 
             var reportFactory = new WebReportFactory(
                 m_pid,
