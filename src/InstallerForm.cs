@@ -155,31 +155,31 @@ namespace WindowsInstaller
         {
             var tempFiles = new Commands.RemoveTemporaryFilesCommand();
 
-            var installerUrlConsumer = new ComplexValueConsumer<string>();
-            var installerUrl = new SyncModel<string>();
-            installerUrlConsumer.Add(tempFiles);
-            installerUrlConsumer.Add(installerUrl);
+            var installerFileConsumer = new ComplexValueConsumer<string>();
+            var installerFileModel = new SyncModel<string>();
+            installerFileConsumer.Add(tempFiles);
+            installerFileConsumer.Add(installerFileModel);
 
-            var installerDestinationConsumer = new ComplexValueConsumer<string>();
-            var installerDestinationModel = new SyncModel<string>();
-            installerDestinationConsumer.Add(tempFiles);
-            installerDestinationConsumer.Add(installerDestinationModel);
+            var configFileConsumer = new ComplexValueConsumer<string>();
+            var configFileModel = new SyncModel<string>();
+            configFileConsumer.Add(tempFiles);
+            configFileConsumer.Add(configFileModel);
 
             var argumentsProvider = new MsiParametersSource(
-                installerDestinationModel);
+                configFileModel);
 
-            var productPropsValueConsumer =
+            var logFileConsumer =
                 new ComplexValueConsumer<string>();
 
-            var productPropsSource = new SyncModel<string>();
-            productPropsValueConsumer.Add(tempFiles);
-            productPropsValueConsumer.Add(productPropsSource);
+            var logFileModel = new SyncModel<string>();
+            logFileConsumer.Add(tempFiles);
+            logFileConsumer.Add(logFileModel);
 
             var installMsiParameters = new ModelBasedInstallMsiParameters
                 (
-                    installerUrl,
+                    installerFileModel,
                     argumentsProvider,
-                    productPropsValueConsumer,
+                    logFileConsumer,
                     m_agentId
                 );
 
@@ -203,14 +203,14 @@ namespace WindowsInstaller
                 );
 
             var installerDownloadCommand = new Commands.DownloadFileCommand(
-                    installerUrlConsumer,
+                    installerFileConsumer,
                     m_actionCanceled,
                     m_progressCallback,
                     "installerUrl",
                     new WeakReference(this)
                 );
             var configDownloadCommand = new Commands.DownloadFileCommand(
-                    installerDestinationConsumer,
+                    configFileConsumer,
                     m_actionCanceled,
                     m_progressCallback,
                     "configTemplateUrl",
@@ -251,31 +251,31 @@ namespace WindowsInstaller
         {
             var tempFiles = new Commands.RemoveTemporaryFilesCommand();
 
-            var installerUrlConsumer = new ComplexValueConsumer<string>();
-            var installerUrl = new SyncModel<string>();
-            installerUrlConsumer.Add(tempFiles);
-            installerUrlConsumer.Add(installerUrl);
+            var installerFileConsumer = new ComplexValueConsumer<string>();
+            var installerFileModel = new SyncModel<string>();
+            installerFileConsumer.Add(tempFiles);
+            installerFileConsumer.Add(installerFileModel);
 
-            var installerDestinationConsumer = new ComplexValueConsumer<string>();
-            var installerDestinationModel = new SyncModel<string>();
-            installerDestinationConsumer.Add(tempFiles);
-            installerDestinationConsumer.Add(installerDestinationModel);
+            var configFileConsumer = new ComplexValueConsumer<string>();
+            var configFileModel = new SyncModel<string>();
+            configFileConsumer.Add(tempFiles);
+            configFileConsumer.Add(configFileModel);
 
             var argumentsProvider = new MsiParametersSource(
-                installerDestinationModel);
+                configFileModel);
 
-            var productPropsValueConsumer =
+            var logFileConsumer =
                 new ComplexValueConsumer<string>();
 
-            var productPropsSource = new SyncModel<string>();
-            productPropsValueConsumer.Add(tempFiles);
-            productPropsValueConsumer.Add(productPropsSource);
+            var logFileModel = new SyncModel<string>();
+            logFileConsumer.Add(tempFiles);
+            logFileConsumer.Add(logFileModel);
 
             var installMsiParameters = new ModelBasedInstallMsiParameters
                 (
-                    installerUrl,
+                    installerFileModel,
                     argumentsProvider,
-                    productPropsValueConsumer,
+                    logFileConsumer,
                     m_agentId
                 );
 
@@ -299,14 +299,14 @@ namespace WindowsInstaller
                 );
 
             var installerDownloadCommand = new Commands.DownloadFileCommand(
-                    installerUrlConsumer,
+                    installerFileConsumer,
                     m_actionCanceled,
                     m_progressCallback,
                     "installerUrl",
                     new WeakReference(this)
                 );
             var configDownloadCommand = new Commands.DownloadFileCommand(
-                    installerDestinationConsumer,
+                    configFileConsumer,
                     m_actionCanceled,
                     m_progressCallback,
                     "configTemplateUrl",
@@ -345,10 +345,10 @@ namespace WindowsInstaller
         {
             var tempFiles = new Commands.RemoveTemporaryFilesCommand();
 
-            var productParametersConsumer = new ComplexValueConsumer<string>();
-            var productParameters = new SyncModel<string>();
-            productParametersConsumer.Add(tempFiles);
-            productParametersConsumer.Add(productParameters);
+            var logFileConsumer = new ComplexValueConsumer<string>();
+            var logFileModel = new SyncModel<string>();
+            logFileConsumer.Add(tempFiles);
+            logFileConsumer.Add(logFileModel);
 
             var clearActionCanceledFlag = new Commands.SetActionCanceledStateCommand(
                 m_actionCanceled,
@@ -356,7 +356,7 @@ namespace WindowsInstaller
 
             var uninstallCommand = new Commands.UninstallMsiCommand(
                     m_actionCanceled,
-                    productParametersConsumer,
+                    logFileConsumer,
                     m_progressCallback
                 );
 
@@ -400,31 +400,31 @@ namespace WindowsInstaller
         {
             var tempFiles = new Commands.RemoveTemporaryFilesCommand();
 
-            var installerUrlConsumer = new ComplexValueConsumer<string>();
-            var installerUrl = new SyncModel<string>();
-            installerUrlConsumer.Add(tempFiles);
-            installerUrlConsumer.Add(installerUrl);
+            var installerFileConsumer = new ComplexValueConsumer<string>();
+            var installerFileModel = new SyncModel<string>();
+            installerFileConsumer.Add(tempFiles);
+            installerFileConsumer.Add(installerFileModel);
 
-            var installerDestinationConsumer = new ComplexValueConsumer<string>();
-            var installerDestinationModel = new SyncModel<string>();
-            installerDestinationConsumer.Add(tempFiles);
-            installerDestinationConsumer.Add(installerDestinationModel);
+            var configFileConsumer = new ComplexValueConsumer<string>();
+            var configFileModel = new SyncModel<string>();
+            configFileConsumer.Add(tempFiles);
+            configFileConsumer.Add(configFileModel);
 
             var argumentsProvider = new MsiParametersSource(
-                installerDestinationModel);
+                configFileModel);
 
-            var productPropsValueConsumer =
+            var logFileConsumer =
                 new ComplexValueConsumer<string>();
 
-            var productPropsSource = new SyncModel<string>();
-            productPropsValueConsumer.Add(tempFiles);
-            productPropsValueConsumer.Add(productPropsSource);
+            var logFileModel = new SyncModel<string>();
+            logFileConsumer.Add(tempFiles);
+            logFileConsumer.Add(logFileModel);
 
             var installMsiParameters = new ModelBasedInstallMsiParameters
                 (
-                    installerUrl,
+                    installerFileModel,
                     argumentsProvider,
-                    productPropsValueConsumer,
+                    logFileConsumer,
                     m_agentId
                 );
 
@@ -449,7 +449,7 @@ namespace WindowsInstaller
                 );
 
             var installerDownloadCommand = new Commands.DownloadFileCommand(
-                    installerUrlConsumer,
+                    installerFileConsumer,
                     m_actionCanceled,
                     m_progressCallback,
                     "installerUrl",
