@@ -114,26 +114,26 @@ namespace WindowsInstaller
         }
 
         private string GenerateAgentId() {
-            using (var key1 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+            using (var cryptographyKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                 "Software\\Microsoft\\Cryptography"))
-            using (var key2 = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+            using (var wow64CryptographyKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                 "Software\\Wow6432Node\\Microsoft\\Cryptography"))
             {
-                if(key1 != null)
+                if(cryptographyKey != null)
                 {
-                    string value = (string)key1.GetValue("MachineGuid");
+                    string value = (string)cryptographyKey.GetValue("MachineGuid");
                     if (value != null && value.Length > 0)
                     {
                         return value;
                     }
                 }
 
-                if(key2 == null)
+                if(wow64CryptographyKey == null)
                 {
                     return "";
                 }
 
-                return (string)key2.GetValue("MachineGuid");
+                return (string)wow64CryptographyKey.GetValue("MachineGuid");
             }
         }
 
