@@ -105,10 +105,10 @@ namespace WindowsInstaller.Commands {
             m_handlersMap.Add(MsiInstallMessage.FatalExit, new DummyMessageHandler(ignore));
             m_handlersMap.Add(MsiInstallMessage.Warning, new DummyMessageHandler(ignore));
 
-            m_handlersMap.Add(MsiInstallMessage.ActionData, (MessageHandler)new ActionDataMessageHandler(ignore, m_progressCallback));
-            m_handlersMap.Add(MsiInstallMessage.ActionStart, (MessageHandler)new ActionMessageHandler(ignore, m_progressCallback));
+            m_handlersMap.Add(MsiInstallMessage.ActionData, new ActionDataMessageHandler(ignore, m_progressCallback));
+            m_handlersMap.Add(MsiInstallMessage.ActionStart, new ActionMessageHandler(ignore, m_progressCallback));
             m_handlersMap.Add(MsiInstallMessage.CommonData, new DummyMessageHandler(ignore));
-            m_handlersMap.Add(MsiInstallMessage.Progress, (MessageHandler)new ProgressMessageHandler(ignore, m_progressCallback));
+            m_handlersMap.Add(MsiInstallMessage.Progress, new ProgressMessageHandler(ignore, m_progressCallback));
 
             m_handlersMap.Add(MsiInstallMessage.OutOfDiskSpace, new DummyMessageHandler(stop));
             m_handlersMap.Add(MsiInstallMessage.FilesInUse, new DummyMessageHandler(stop));
