@@ -7,6 +7,6 @@ namespace WindowsInstaller
 {
     public interface ReportFactory
     {
-        Report Create(NameValueCollection data, string comandName);
+        Report Create(NameValueCollection data, string commandName);
     }
 }
