@@ -43,7 +43,7 @@ namespace WindowsInstaller
 
     /// <summary>
     /// All is 31, the OR of 1, 2, 4, 8 and 16, so it covers FavorLocal through DisallowAdvertise
-    /// but not NounSupportedAdvertise (32).
+    /// but not NoUnsupportedAdvertise (32).
     /// </summary>
     [Flags]
     internal enum MsiInstallFeatureAttribute : int {
@@ -52,7 +52,7 @@ namespace WindowsInstaller
         FollowParent        = 4,
         FavorAdvertise      = 8,
         DisallowAdvertise   = 16,
-        NounSupportedAdvertise = 32,
+        NoUnsupportedAdvertise = 32,
         All                 = 31,
     }
 
