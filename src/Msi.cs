@@ -267,10 +267,10 @@ namespace WindowsInstaller
 
     internal enum MsiCondition : int
     {
-        False   = ((0)),
-        True    = ((1)),
-        None    = ((2)),
-        Error   = ((3)),
+        False   = 0,
+        True    = 1,
+        None    = 2,
+        Error   = 3,
     }
 
     internal enum MsiAdvertismentOptions : uint
