@@ -2,7 +2,6 @@
  * Contract for a command that runs on name-value input and reports through a Report.
  */
 using System.Collections.Specialized;
-using System.Windows.Forms;
 
 namespace WindowsInstaller
 {

@@ -1,7 +1,6 @@
 /*
  * Contract for an object that tells which command name it handles.
  */
-using System.Windows.Forms;
 
 namespace WindowsInstaller
 {

@@ -4,7 +4,6 @@
  */
 using System;
 using System.Runtime.InteropServices;
-using System.CodeDom.Compiler;
 
 namespace WindowsInstaller
 {

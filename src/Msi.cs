@@ -7,9 +7,6 @@
  */
 using System;
 using System.Runtime.InteropServices;
-using System.Drawing;
-using System.CodeDom.Compiler;
-using System.Windows.Forms;
 
 namespace WindowsInstaller
 {

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Xml;
-using System.Windows.Forms;
-using WindowsInstaller.impl;
 
 namespace WindowsInstaller {
     public class ActionState {

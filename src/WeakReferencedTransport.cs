@@ -1,5 +1,4 @@
 using System;
-using WindowsInstaller;
 
 namespace WindowsInstaller {
     //This class provides possibility to cancel clients notification when notifing class is being destructed

@@ -5,8 +5,6 @@
  */
 using System;
 using System.Runtime.InteropServices;
-using System.Runtime.ConstrainedExecution;
-using System.Security;
 
 namespace WindowsInstaller.WindowsController
 {
