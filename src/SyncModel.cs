@@ -7,15 +7,15 @@ namespace WindowsInstaller {
     public class SyncModel<T> : ValueSource<T>, ValueConsumer<T> {
         public void SetValue(T value) {
             lock(m_sync) {
-                m_report = value;
+                m_value = value;
             }
         }
         public T GetValue() {
             lock(m_sync) {
-                return m_report;
+                return m_value;
             }
         }
         private object m_sync = new object();
-        private T m_report;
+        private T m_value;
     }
 }
